@@ -81,11 +81,14 @@ namespace Quavilor.Sap
 
             void AgentFindPeersCallback(IntPtr peerAgent, PeerAgentStatus status, PeerAgentFoundResult foundResult, IntPtr userData)
             {
-                var handle = GCHandle.FromIntPtr(userData);
-                var ts = (TaskCompletionSource<IEnumerable<Peer>>) handle.Target;
-                // Freed before any result is set, so the GCHandle is released even if the Assert
-                // below throws.
-                handle.Free();
+                // A search reports one update a peer. The first update completes the task and
+                // frees the GCHandle; every update refreshes its cached peer and raises
+                // PeerStatusChanged.
+                void Complete(IEnumerable<Peer> peers)
+                {
+                    if (taskSource.TrySetResult(peers))
+                        GCHandle.FromIntPtr(userData).Free();
+                }
 
                 foundResult.Assert("Agent::FindPeerAgent");
 
@@ -93,21 +96,29 @@ namespace Quavilor.Sap
                 // an exception.
                 if (foundResult != PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_FOUND)
                 {
-                    ts.SetResult(Enumerable.Empty<Peer>());
+                    Changed(Peers.GetPeerForId(Peer.GetPeerIdFromHandle(peerAgent)));
+                    Complete(Enumerable.Empty<Peer>());
                     return;
                 }
 
-                // Only an AVAILABLE update touches the peer cache. The handle is looked up among
-                // cached peers, and the null-conditional call skips a handle that is not cached.
+                // Only an AVAILABLE update attaches the handle to the cached peer of that ID.
                 if (status == PeerAgentStatus.SAP_PEER_AGENT_STATUS_AVAILABLE)
                 {
                     PeerAgentGetPeerAgentID(peerAgent, out var peerId).Assert("sap_peer_agent_get_peer_agent_id");
-                    Peers.GetPeerForHandle(peerAgent)?.SetStatus(status, foundResult);
+                    Changed(Peers.Attach(this, peerId, peerAgent));
                 }
 
                 // GetAvailablePeers builds a new list, so later changes to the cache do not alter
                 // the sequence handed to the caller.
-                ts.SetResult(Peers.GetAvailablePeers());
+                Complete(Peers.GetAvailablePeers());
+
+                void Changed(Peer peer)
+                {
+                    if (peer == null)
+                        return;
+                    peer.SetStatus(status, foundResult);
+                    PeerStatusChanged?.Invoke(this, new PeerStatusEventArgs(peer));
+                }
             }
         }
 
@@ -196,6 +207,9 @@ namespace Quavilor.Sap
             if (s_Agents.ContainsKey(profile))
                 return Task.FromResult(s_Agents[profile]);
 
+            if (Service.DeviceStatusChangedCallback == null)
+                Service.RegisterDeviceStatusCallback();
+
             if (!s_Agents.ContainsKey(profile))
             {
                 AgentCreate(out var handle).Assert("sap_agent_create");
@@ -253,18 +267,28 @@ namespace Quavilor.Sap
                 {
                     SetDataReceivedCB(
                         agent.Handle,
-                        DataReceivedCallback,
+                        agent.Keep<DataReceivedCallback>(DataReceivedCallback),
                         agent.Handle);
 
                     AgentSetServiceConnectionRequestedCB(
                         agent.Handle,
-                        HandleIncomingConnection,
+                        agent.Keep<ServiceConnectionRequestedCallback>(HandleIncomingConnection),
                         IntPtr.Zero
                     ).Assert("AgentSetServiceConnectionRequestedCB");
                 }
 
+                if (onFileTransfer != null)
+                    FileTransferSetIncomingFileCB(agent.Handle,
+                        agent.Keep<FileTransferIncomingFileCallback>(HandleIncomingFile), IntPtr.Zero
+                    ).Assert("sap_file_transfer_set_incoming_file_cb");
+
                 source.SetResult(agent);
             }
+
+            Agent of(IntPtr agentHandle) => new Agent(agentHandle, ParseXMLHelper.GetProfileInfo(profile), onConnect);
+
+            void HandleIncomingFile(IntPtr peerAgent, IntPtr fileTransaction, string filePath, IntPtr userData) =>
+                onFileTransfer(new IncomingFileTransfer(agent.Peers.GetPeerForHandle(peerAgent), fileTransaction, filePath));
 
             // Called by the native side when a peer requests a connection. Failed requests and
             // requests from peers that are not cached are ignored, with neither accept nor reject
@@ -280,7 +304,10 @@ namespace Quavilor.Sap
                 var i = new IncomingConnection(p);
                 var state = onConnect(i);
                 if (state)
+                {
                     PeerAgentAcceptServiceConnection(peerAgent).Assert("AcceptServiceConnection");
+                    p.Connection.Established(peerAgent, socket, result);
+                }
                 else
                     PeerAgentRejectServiceConnection(peerAgent).Assert("sap_peer_agent_reject_service_connection");
             }
@@ -291,7 +318,7 @@ namespace Quavilor.Sap
             {
                 byte[] data = new byte[payloadLength];
                 Marshal.Copy(buffer, data, 0, (int) payloadLength);
-                onMessage?.Invoke(agent.Handle, of(peerAgent), data);
+                onMessage?.Invoke(agent.Handle, agent.Peers.GetPeerForHandle(peerAgent), data);
             }
         }
     }

@@ -28,6 +28,23 @@ namespace Quavilor.Sap
         /// </summary>
         internal nint Handle;
 
+        internal BaseFileTransfer(Peer peer)
+        {
+            Peer = peer;
+            FileTransferDoneCallback = OnDone;
+            FileTransferProgressCallback = (transaction, progress, userData) =>
+                Progress?.Invoke(this, new FileTransferProgressEventArgs {Progress = progress});
+        }
+
+        /// <summary>
+        /// Native codes follow FileTransferResult one to one.
+        /// </summary>
+        private void OnDone(nint fileTransaction, FileTransfer result, string filePath, nint userData)
+        {
+            IsFinished = true;
+            InvokeFinished((FileTransferResult) result);
+        }
+
 
         /// <summary>
         /// This event is triggered when the File Transfer is finished.
@@ -42,7 +59,7 @@ namespace Quavilor.Sap
         /// <summary>
         /// Whether the file transfer is finished
         /// </summary>
-        public bool IsFinished { get; }
+        public bool IsFinished { get; private set; }
 
         /// <summary>
         /// The peer which download the file

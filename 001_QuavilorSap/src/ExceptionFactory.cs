@@ -6,6 +6,24 @@ namespace Quavilor.Sap
     internal static class ExceptionFactory
     {
         /// <summary>
+        /// Throws the exception CreateException maps a non-success native result to.
+        /// </summary>
+        internal static void Assert(this Result result, string func)
+        {
+            if (result != Result.SAP_RESULT_SUCCESS)
+                throw CreateException(Service.LOG_TAG, result, func: func);
+        }
+
+        /// <summary>
+        /// Only an internal error fails a search; the other found results end it without a peer.
+        /// </summary>
+        internal static void Assert(this Interop.Sap.PeerAgentFoundResult result, string func)
+        {
+            if (result == Interop.Sap.PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_INTERNAL_ERROR)
+                throw new SapException(result + " > " + func);
+        }
+
+        /// <summary>
         /// Maps the invalid-file, no-space and rejected codes to dedicated types. Everything else,
         /// including success, falls to the generic Exception with the caller location.
         /// </summary>
@@ -60,22 +78,16 @@ namespace Quavilor.Sap
         }
     }
 
-    /// <summary>
-    /// Produced for SAP_SOCKET_BUFFER_FULL by the SocketResult overload. Its constructors pass the
-    /// message and inner exception to SapException.
-    /// </summary>
-    public class SapBufferFullException : SapException
-    {
-        public SapBufferFullException()
-        {
-        }
 
-        public SapBufferFullException(string message) : base(message)
-        {
-        }
-
-        public SapBufferFullException(string message, Exception innerException) : base(message, innerException)
-        {
-        }
-    }
+    public class SapInvalidFileException : SapException { }
+    public class SapOutOfMemoryException : SapException { }
+    public class SapRejectedException : SapException { }
+    public class SapChannelDoesNotExistException : SapException { }
+    public class SapConnectionTerminatedException : SapException { }
+    public class SapNoDataException : SapException { }
+    public class SapInvalidParameterException : SapException { }
+    public class SapBusyOperationException : SapException { }
+    public class SapPermissionDeniedException : SapException { }
+    public class SapInvalidDataException : SapException { }
+    public class SapPeerNotFoundException : SapException { }
 }

@@ -8,6 +8,14 @@ namespace Quavilor.Sap
 {
     public sealed class IncomingFileTransfer : BaseFileTransfer
     {
+        internal IncomingFileTransfer(Peer peer, nint handle, string filePath) : base(peer)
+        {
+            Handle = handle;
+            FilePath = filePath;
+            FileName = System.IO.Path.GetFileName(filePath);
+            SetCallbacks();
+        }
+
         /// <summary>
         /// Rejects the offered transfer through FileTransferReject.
         /// </summary>

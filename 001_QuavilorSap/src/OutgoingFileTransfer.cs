@@ -11,6 +11,11 @@ namespace Quavilor.Sap
         /// <summary>
         /// The absolute path of the file to send / file to be sent
         /// </summary>
+        public OutgoingFileTransfer(Peer peer, string filePath) : base(peer)
+        {
+            FilePath = filePath;
+        }
+
         public string FilePath { get; }
 
         public void Cancel()

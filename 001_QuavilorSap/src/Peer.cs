@@ -95,7 +95,7 @@ namespace Quavilor.Sap
             }
         }
 
-        public PeerStatus Status { get; }
+        public PeerStatus Status { get; private set; }
 
         /// <summary>
         /// Gets the features of the peer agent.
@@ -214,8 +214,42 @@ namespace Quavilor.Sap
                 }
         }
 
+        internal Peer(Agent agent, uint id)
+        {
+            Agent = agent;
+            this.id = id;
+            Connection = new Connection(this);
+        }
+
         internal void SetStatus(PeerAgentStatus status, PeerAgentFoundResult foundResult)
         {
+            Status = status == PeerAgentStatus.SAP_PEER_AGENT_STATUS_AVAILABLE ? PeerStatus.Found : foundResult switch
+            {
+                PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_SERVICE_NOT_FOUND => PeerStatus.ServiceNotFound,
+                PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_TIMEDOUT => PeerStatus.TimedOut,
+                PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_INTERNAL_ERROR => PeerStatus.Error,
+                _ => PeerStatus.NotConnected
+            };
+        }
+
+        /// <summary>
+        /// Requests a service connection; the task completes once the connection is established.
+        /// </summary>
+        internal Task Open()
+        {
+            var tcs = new TaskCompletionSource<bool>();
+            AgentRequestServiceConnection(Agent.Handle, Handle, ConnectionEstablished, IntPtr.Zero)
+                .Assert("sap_agent_request_service_connection");
+            return tcs.Task;
+
+            void ConnectionEstablished(IntPtr peerAgent, IntPtr socket, ServiceConnectionResult result, IntPtr userData)
+            {
+                Connection.Established(peerAgent, socket, result);
+                if (Connection.Status == ConnectionStatus.Connected)
+                    tcs.SetResult(true);
+                else
+                    tcs.SetException(new SapException(result.ToString()));
+            }
         }
 
         /// <summary>

@@ -42,9 +42,41 @@ namespace Quavilor.Sap
         SAP_AGENT_ROLE_PROVIDER,
         SAP_AGENT_ROLE_CONSUMER
     }
+
+    // Native codes shared by both parts; the values follow stubs/sap/sap.h.
+    internal enum Result
+    {
+        SAP_RESULT_SUCCESS, SAP_RESULT_FAILURE, SAP_RESULT_INVALID_ARGUMENTS, SAP_RESULT_PERMISSION_DENIED,
+        SAP_RESULT_TIMEOUT, SAP_RESULT_MAX_EXCEEDED, SAP_RESULT_INVALID_FILE, SAP_RESULT_NO_SPACE, SAP_RESULT_REJECTED
+    }
+
+    internal enum ServiceConnectionResult
+    {
+        SAP_CONNECTION_SUCCESS, SAP_CONNECTION_ALREADY_EXIST, SAP_CONNECTION_FAILURE_DEVICE_UNREACHABLE,
+        SAP_CONNECTION_FAILURE_INVALID_PEERAGENT, SAP_CONNECTION_FAILURE_PEERAGENT_REJECTED
+    }
+
+    internal enum ServiceConnectionTerminatedReason
+    {
+        SAP_CONNECTION_TERMINATED_REASON_PEER_DISCONNECTED, SAP_CONNECTION_TERMINATED_REASON_DEVICE_DETACHED,
+        SAP_CONNECTION_TERMINATED_REASON_UNKNOWN
+    }
+
+    internal enum FileTransfer
+    {
+        SAP_FT_TRANSFER_SUCCESS, SAP_FT_TRANSFER_FAIL_CHANNEL_IO, SAP_FT_TRANSFER_FAIL_FILE_IO,
+        SAP_FT_TRANSFER_FAIL_CMD_DROPPED, SAP_FT_TRANSFER_FAIL_PEER_UNRESPONSIVE, SAP_FT_TRANSFER_FAIL_PEER_CONN_LOST,
+        SAP_FT_TRANSFER_FAIL_PEER_CANCELLED, SAP_FT_TRANSFER_FAIL_SPACE_NOT_AVAILABLE
+    }
+
+    internal enum CertificateType
+    {
+        SAP_CERTIFICATE_TYPE_NONE, SAP_CERTIFICATE_TYPE_DEVICE, SAP_CERTIFICATE_TYPE_REGISTRATION_ID,
+        SAP_CERTIFICATE_TYPE_USER
+    }
 }
 
-internal static class Interop
+internal static partial class Interop
 {
     /// <summary>
     /// Read from native memory with Marshal.PtrToStructure, so field order and sizes have to follow
@@ -61,8 +93,28 @@ internal static class Interop
         public string Signature => Marshal.PtrToStringAnsi(signature);
     }
 
-    internal static class Sap
+    internal static partial class Sap
     {
+        internal enum TransportType { SAP_TRANSPORT_TYPE_BT = 1, SAP_TRANSPORT_TYPE_BLE = 2, SAP_TRANSPORT_TYPE_TCP = 4, SAP_TRANSPORT_TYPE_USB = 8 }
+
+        internal enum DeviceStatus { SAP_DEVICE_DETACHED, SAP_DEVICE_ATTACHED }
+
+        internal enum PeerAgentStatus { SAP_PEER_AGENT_STATUS_AVAILABLE, SAP_PEER_AGENT_STATUS_UNAVAILABLE }
+
+        internal enum AuthenticationStatus
+        {
+            SAP_AUTHENTICATION_SUCCESS, SAP_AUTHENTICATION_FAILURE_TOKEN_NOT_GENERATED,
+            SAP_AUTHENTICATION_FAILURE_PEER_AGENT_NOT_SUPPORTED
+        }
+
+        internal enum PeerAgentFoundResult
+        {
+            SAP_PEER_AGENT_FOUND_RESULT_FOUND, SAP_PEER_AGENT_FOUND_RESULT_DEVICE_NOT_CONNECTED,
+            SAP_PEER_AGENT_FOUND_RESULT_SERVICE_NOT_FOUND, SAP_PEER_AGENT_FOUND_RESULT_TIMEDOUT,
+            SAP_PEER_AGENT_FOUND_RESULT_NO_MORE_PEER_AGENTS, SAP_PEER_AGENT_FOUND_RESULT_CONNECTION_LOST,
+            SAP_PEER_AGENT_FOUND_RESULT_INTERNAL_ERROR = 255, SAP_PEER_AGENT_FOUND_RESULT_SUCCESS = 0
+        }
+
         #region delegates
 
         /// <summary>

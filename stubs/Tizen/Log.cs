@@ -13,11 +13,11 @@ namespace Tizen
     {
         public static void Debug(string tag, string message, [CallerFilePath] string file = "",
             [CallerMemberName] string func = "", [CallerLineNumber] int line = 0) =>
-            System.Diagnostics.Debug.WriteLine(Format("D", tag, message, file, func, line));
+            global::System.Diagnostics.Debug.WriteLine(Format("D", tag, message, file, func, line));
 
         public static void Info(string tag, string message, [CallerFilePath] string file = "",
             [CallerMemberName] string func = "", [CallerLineNumber] int line = 0) =>
-            System.Diagnostics.Debug.WriteLine(Format("I", tag, message, file, func, line));
+            global::System.Diagnostics.Debug.WriteLine(Format("I", tag, message, file, func, line));
 
         public static void Warn(string tag, string message, [CallerFilePath] string file = "",
             [CallerMemberName] string func = "", [CallerLineNumber] int line = 0) =>

@@ -53,4 +53,6 @@ namespace Quavilor.Sap
         SAP_FEATURE_AUTH_USER_CERTIFICATE = 5,
         SAP_FEATURE_FILE_TRANSFER = 6
     }
+
+    public enum PeerStatus { Found, NotConnected, ServiceNotFound, TimedOut, Error }
 }

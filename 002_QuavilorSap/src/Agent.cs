@@ -5,9 +5,19 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Timers;
 using Tizen;
+using static Interop.Sap;
 
 namespace Quavilor.Sap
 {
+    /// <summary>
+    /// Decides on a connection a peer requests: true accepts and false rejects.
+    /// </summary>
+    public delegate bool IncomingConnectionCallback(Connection connection);
+
+    public delegate void IncomingFileTransferCallback(IncomingFileTransfer transfer);
+
+    public delegate void IncomingMessageCallback(Peer peer, byte[] data);
+
     /// <summary>
     /// Wraps one native SAP agent per profile ID; instances are created and reused only through
     /// GetAgent, which keeps them in s_Agents.
@@ -89,7 +99,7 @@ namespace Quavilor.Sap
 
             // Role matching here ignores case, while IsProvider below uses an exact match, so
             // "Provider" gives a provider role but IsProvider false.
-            AgentRole role = profileInfo.Role.ToLower() == "provider" ? AgentRole.SAP_PROVIDER_ROLE : AgentRole.SAP_CONSUMER_ROLE;
+            AgentRole role = profileInfo.Role.ToLower() == "provider" ? AgentRole.SAP_AGENT_ROLE_PROVIDER : AgentRole.SAP_AGENT_ROLE_CONSUMER;
             Log.Debug(LOG_TAG, $"AgentInitialize role={role}");
             result = Interop.Sap.AgentInitialize(Handle, ProfileId, role, InitializedCallback, IntPtr.Zero);
             if (result != Result.SAP_RESULT_SUCCESS)
@@ -269,6 +279,7 @@ namespace Quavilor.Sap
                     // after the last one.
                     if (ScanResultDelayTimer == null)
                     {
+                        var scanTaskSource = ScanTaskSource;
                         // if peer_updated callback keeps coming within "delay time(70ms)",
                         // then it should be postponed until all peers are arrived
                         // therefore, start timer to ensure peer agent had found 
@@ -277,10 +288,9 @@ namespace Quavilor.Sap
                         {
                             ScanResultDelayTimer.Dispose();
                             ScanResultDelayTimer = null;
-                            // The null-conditional guards against the scan already having been
-                            // completed by a terminal update.
-                            ScanTaskSource?.SetResult(Peers.GetAvailablePeers());
-                            ScanTaskSource = null;
+                            // TrySetResult leaves a scan already completed by a terminal update as
+                            // it is.
+                            scanTaskSource.TrySetResult(Peers.GetAvailablePeers());
                         };
                         ScanResultDelayTimer.Start();
                     }
@@ -307,7 +317,7 @@ namespace Quavilor.Sap
                 ScanTaskSource?.SetException(new Exception($"{nameof(FindPeers)}() method failure"));
             }
             // Cleared after every update, so a later available-peer update no longer counts as
-            // part of this scan, although a running timer can still complete the stored task.
+            // part of this scan, while a running timer still completes the task it captured.
             ScanTaskSource = null;
         }
 
@@ -348,7 +358,7 @@ namespace Quavilor.Sap
                 return ScanTaskSource.Task;
             }
 
-            ScanTaskSource = new TaskCompletionSource<IEnumerable<Peer>>();
+            var scanTaskSource = ScanTaskSource = new TaskCompletionSource<IEnumerable<Peer>>();
             Log.Debug(LOG_TAG, $"calling AgentFindPeerAgent()");
             var result = Interop.Sap.AgentFindPeerAgent(Handle, PeerAgentUpdatedCallback, IntPtr.Zero);
             // On failure ScanTaskSource stays set, so later FindPeers calls return that task,
@@ -358,7 +368,7 @@ namespace Quavilor.Sap
                 throw ExceptionFactory.CreateException(LOG_TAG, result);
             }
 
-            return ScanTaskSource.Task;
+            return scanTaskSource.Task;
         }
 
         public IReadOnlyDictionary<ushort, Channel> Channels => channels;
@@ -400,7 +410,9 @@ namespace Quavilor.Sap
             if (!s_Agents.TryGetValue(profile, out var agent))
             {
                 agent = new Agent(profileInfo);
-                s_Agents.Add(profile, agent);
+                // An initialization that already failed has left nothing to reuse.
+                if (!agent.InitializationTaskSource.Task.IsFaulted)
+                    s_Agents.Add(profile, agent);
             }
             else
             {

@@ -75,7 +75,7 @@ namespace Quavilor.Sap
         /// Only logs: success and the listed failures are written at debug level, other results
         /// produce no output, and nothing is thrown.
         /// </summary>
-        internal static void LogResult(Result result, string tag, string functionName)
+        internal static void LogResult(Result result, string tag, [System.Runtime.CompilerServices.CallerMemberName] string functionName = "")
         {
             // https://source.tizen.org/documentation/native-api-documentation/tizen-sap-framework-api/content-sap-framework-api-file-transfer
             // "A failure indicates that the maximum permitted number of file transfer sessions has been reached (the framework supports a maximum of four)."

@@ -134,11 +134,12 @@ namespace Quavilor.Sap
 
             // While a request is pending, a repeated Open returns the same task and does not start
             // a second native request.
-            if (ConnectionTaskSource == null)
+            var taskSource = ConnectionTaskSource;
+            if (taskSource == null)
             {
                 if (ConnectionEstablishedCallback == null)
                     ConnectionEstablishedCallback = OnConnectionEstablished;
-                ConnectionTaskSource = new TaskCompletionSource<bool>();
+                ConnectionTaskSource = taskSource = new TaskCompletionSource<bool>();
                 Log.Debug(LOG_TAG, string.Format("AgentRequestServiceConnection({0}, {1})", Peer.Agent.Handle, Peer.Handle));
                 // The native call only starts the request; the returned task completes later in
                 // OnConnectionEstablished.
@@ -149,7 +150,7 @@ namespace Quavilor.Sap
                 }
             }
 
-            return ConnectionTaskSource.Task;
+            return taskSource.Task;
         }
 
         /// <summary>

@@ -21,6 +21,4 @@ namespace Quavilor.Sap
     public enum AuthInfoStatus { Success, TokenNotGenerated, PeerAgentNotSupported }
 
     public enum SapDeviceStatus { Detached, Attached }
-
-    public enum PeerStatus { Found, NotConnected, ServiceNotFound, TimedOut, Error }
 }

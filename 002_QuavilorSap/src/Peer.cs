@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using Interop = Quavilor.Sap.Interop;
 
 namespace Quavilor.Sap
 {
@@ -237,15 +236,16 @@ namespace Quavilor.Sap
             // Only the first call issues a native request; calls before the reply arrives share
             // the same task. After a successful reply the source is cleared, so the next call asks
             // again.
-            if (AuthInfoTaskSource == null)
+            var taskSource = AuthInfoTaskSource;
+            if (taskSource == null)
             {
                 AuthInfoReceivedCallback = OnAuthInfoReceived;
+                // The source exists before the native request is sent, so a reply that comes
+                // during the call finds it.
+                AuthInfoTaskSource = taskSource = new TaskCompletionSource<AuthInfo>();
                 Interop.Sap.PeerAgentRequestAuthInfo(Handle, AuthInfoReceivedCallback, IntPtr.Zero);
-                // The source is created after the native request is sent. If the callback ran
-                // before this line, the result would find no source and be lost.
-                AuthInfoTaskSource = new TaskCompletionSource<AuthInfo>();
             }
-            return AuthInfoTaskSource.Task;
+            return taskSource.Task;
         }
 
         /// <summary>

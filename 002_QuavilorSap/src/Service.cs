@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Interop = Quavilor.Sap.Interop;
 
 namespace Quavilor.Sap
 {

@@ -15,7 +15,7 @@ namespace Tizen.Applications
 
         public ApplicationInfo ApplicationInfo { get; } = new ApplicationInfo();
 
-        public DirectoryInfo DirectoryInfo { get; } = new DirectoryInfo();
+        public AppDirectoryInfo DirectoryInfo { get; } = new AppDirectoryInfo();
     }
 
     public class ApplicationInfo
@@ -23,7 +23,7 @@ namespace Tizen.Applications
         public IDictionary<string, string> Metadata { get; } = new Dictionary<string, string>();
     }
 
-    public class DirectoryInfo
+    public class AppDirectoryInfo
     {
         public string Resource => Path.Combine(AppContext.BaseDirectory, "res") + "/";
     }

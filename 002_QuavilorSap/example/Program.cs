@@ -94,14 +94,15 @@ class Program
         outgoing.Send();
         Console.WriteLine($"Sent: {await sent.Task}");
 
-        // 10. Incoming file: the watch offers the file back; a missing folder is the harmless mistake.
+        // 10. Incoming file: the watch offers the file back.
         var incoming = await offered.Task;
         var received = new TaskCompletionSource<FileTransferResult>();
         incoming.Finished += (s, e) => received.TrySetResult(e.Result);
-        incoming.Receive(Path.Combine(dir, "missing", "notes.txt"));
-        Console.WriteLine($"Receive {incoming.FileName} into a missing folder: {await received.Task}");
+        var folder = Directory.CreateDirectory(Path.Combine(dir, "received")).FullName;
+        incoming.Receive(folder);
+        Console.WriteLine($"Receive {incoming.FileName}: {await received.Task}, arrived: {File.Exists(Path.Combine(folder, incoming.FileName))}");
 
-        provider.PeerStatusChanged += (s, e) => { };
+        // 3. A peer gone from the list
         File.WriteAllText(Path.Combine(dir, "peers.txt"), "Band 10:20:30:40:50:61 HelloBand vendor-b BLE 1.0 socket,message\n");
         await provider.FindPeers();
         Console.WriteLine($"After the watch left: watch {watch.Status}, band {band.Status}");

@@ -107,5 +107,10 @@ class Program
         var folder = Directory.CreateDirectory(Path.Combine(dir, "received")).FullName;
         incoming.Receive(folder);
         Console.WriteLine($"Receive {incoming.FileName}: {await received.Task}, arrived: {File.Exists(Path.Combine(folder, incoming.FileName))}");
+
+        // 3. A peer gone from the list
+        File.WriteAllText(Path.Combine(dir, "peers.txt"), "Band 10:20:30:40:50:61 HelloBand vendor-b BLE 1.0 socket,message\n");
+        await provider.FindPeers();
+        Console.WriteLine($"After the watch left: watch {watch.Status}, band {band.Status}");
     }
 }

@@ -19,8 +19,6 @@ class Program
 
     static async Task Main()
     {
-        // The profile file lies beside the program.
-        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         var dir = Directory.CreateTempSubdirectory("sap-example-").FullName;
         Set("SAP_REMOTE_DIR", Path.Combine(dir, "remote"));
         Set("TIZEN_SYSTEM_INFO", Path.Combine(dir, "system-info.txt"));

@@ -1,10 +1,11 @@
 /*
  * Reads the profile configuration XML with LINQ to XML. Each profile_list element becomes a
  * ProfileInfo, with transports, features and service channels parsed by name into enums. The
- * overloads without a path use a name built from the executing assembly's name. Only the
- * ProfileInfo objects are built eagerly; their transport, feature and channel sequences stay
- * deferred queries over the loaded document. So an unknown enum name or a missing child element
- * throws when that sequence is enumerated, not when the file is loaded.
+ * overloads without a path read the file embedded in the assembly under a name built from the
+ * executing assembly's name. Only the ProfileInfo objects are built eagerly; their transport,
+ * feature and channel sequences stay deferred queries over the loaded document. So an unknown
+ * enum name or a missing child element throws when that sequence is enumerated, not when the file
+ * is loaded.
  */
 using System;
 using System.Collections.Generic;
@@ -26,7 +27,7 @@ namespace Quavilor.Sap
             // A profile_list missing its name, role, id or version attribute throws
             // NullReferenceException while the list is built, because .Value is read on a null
             // attribute.
-            var xmlDocument = XDocument.Load(xmlPath);
+            var xmlDocument = Load(xmlPath);
 
             // Feature tokens are space-separated names without the prefix. For example, "DATA
             // FILE_TRANSFER" becomes FEATURE_DATA and FEATURE_FILE_TRANSFER, and any feature whose
@@ -70,11 +71,21 @@ namespace Quavilor.Sap
 
         public static IEnumerable<string> GetProfilesNames(string xmlPath)
         {
-            var xmlDocument = XDocument.Load(xmlPath);
+            var xmlDocument = Load(xmlPath);
             // Deferred query: the ids are read only when the caller enumerates, and a profile_list
             // without an id attribute throws at that point.
             var names = xmlDocument.Descendants("profile_list").Select(x => x.Attribute("id").Value);
             return names;
+        }
+
+        /// <summary>
+        /// A name from GetXmlFilePathFromResources is read from this assembly's embedded
+        /// resources; any other path is loaded as a file.
+        /// </summary>
+        private static XDocument Load(string xmlPath)
+        {
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(xmlPath))
+                return stream != null ? XDocument.Load(stream) : XDocument.Load(xmlPath);
         }
 
         internal static string GetXmlFilePathFromManifest()
@@ -90,8 +101,8 @@ namespace Quavilor.Sap
         {
             Assembly assemblyOfCurrentExecutingCode = Assembly.GetExecutingAssembly();
 
-            // Builds a name such as MyAssembly.Resources.SAP_Profile_Config.xml, which the
-            // parameterless overloads pass to XDocument.Load as the document location.
+            // Builds a name such as MyAssembly.Resources.SAP_Profile_Config.xml, the embedded
+            // resource that the parameterless overloads read.
             return $"{assemblyOfCurrentExecutingCode.GetName().Name}.Resources.SAP_Profile_Config.xml";
         }
     }

@@ -14,6 +14,8 @@ public class JobTests
     {
         Assert.True(Service.IsSupported);
         Assert.False(string.IsNullOrEmpty(Service.Version));
+        // The profiles come with the library, wherever the program runs.
+        Directory.SetCurrentDirectory(Remote.Dir);
         Assert.Equal(new[] { "/sample/hello", "/sample/consumer" }, Service.Profiles);
 
         var changes = new List<SapDeviceStatus>();

@@ -1,6 +1,6 @@
 /*
- * Part 001's side of the simulated remote device: the profile file beside the tests, and one
- * provider agent whose callbacks each test may point elsewhere.
+ * Part 001's side of the simulated remote device: one provider agent whose callbacks each test
+ * may point elsewhere.
  */
 using Quavilor.Sap;
 
@@ -11,11 +11,6 @@ static partial class Remote
     public static Func<IncomingConnection, bool> OnConnect = c => true;
     public static Action<IncomingFileTransfer> OnFile = f => { };
     public static Action<Peer, byte[]> OnMessage = (p, d) => { };
-
-    static Remote()
-    {
-        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
-    }
 
     public static Task<Agent> Provider() =>
         Agent.GetAgent("/sample/hello", c => OnConnect(c), f => OnFile(f), (a, p, d) => OnMessage(p, d));

@@ -46,7 +46,7 @@ namespace Quavilor.Sap
         /// Returns the transports supported by this agent.
         /// </summary>
         public TransportTypes Transport =>
-            Peers.GetAvailablePeers().Select(p => p.Transport).Aggregate((a, b) => a | b);
+            Peers.GetAvailablePeers().Select(p => p.Transport).Aggregate((TransportTypes) 0, (a, b) => a | b);
 
         /// <summary>
         /// The profile version of this agent.
@@ -69,10 +69,11 @@ namespace Quavilor.Sap
             Peers.Invalidate(TransportTypes.TRANSPORT_TYPE_ALL);
             TaskCompletionSource<IEnumerable<Peer>> taskSource = new TaskCompletionSource<IEnumerable<Peer>>();
             // A normal GCHandle keeps the TaskCompletionSource reachable and lets the native
-            // callback recover it from userData. The callback frees it.
+            // callback recover it from userData. The callback frees it. The agent keeps the
+            // delegate, which the native side calls for every update of the search.
             AgentFindPeerAgent(
                 Handle,
-                AgentFindPeersCallback,
+                Keep<PeerAgentUpdatedCallback>(AgentFindPeersCallback),
                 GCHandle.ToIntPtr(GCHandle.Alloc(taskSource))
             ).Assert("sap_agent_find_peer_agent");
 
@@ -223,7 +224,7 @@ namespace Quavilor.Sap
 
             var taskSource = new TaskCompletionSource<Agent>();
             // A normal GCHandle keeps the TaskCompletionSource reachable until
-            // AgentInitializedCallback frees it.
+            // AgentInitializedCallback frees it; the agent keeps the delegate itself.
             var userData = GCHandle.ToIntPtr(GCHandle.Alloc(taskSource));
 
 
@@ -235,7 +236,7 @@ namespace Quavilor.Sap
                 onConnect != null
                     ? AgentRole.SAP_AGENT_ROLE_PROVIDER
                     : AgentRole.SAP_AGENT_ROLE_CONSUMER,
-                AgentInitializedCallback,
+                agent.Keep<AgentInitializedCallback>(AgentInitializedCallback),
                 userData
             ).Assert("sap_agent_initialize");
 

@@ -128,14 +128,20 @@ namespace Quavilor.Sap
         /// <returns></returns>
         public Task<AuthInfo> GetAuthentication()
         {
-            var authTask = new TaskCompletionSource<AuthInfo>();
+            PeerAgentAuthInfoReceivedCallback callback = ReceiveAuthInfoCallback;
+            // The task holds the delegate as its state, so the GCHandle below keeps both reachable.
+            var authTask = new TaskCompletionSource<AuthInfo>(callback);
             // The GCHandle lets the callback find this TaskCompletionSource through userData. The
-            // callback frees it after setting the result.
-            Interop.Sap.PeerAgentRequestAuthInfo(
+            // callback frees it after setting the result; a refused request frees it at once.
+            var rooted = GCHandle.Alloc(authTask);
+            var result = Interop.Sap.PeerAgentRequestAuthInfo(
                 Handle,
-                ReceiveAuthInfoCallback,
-                GCHandle.ToIntPtr(GCHandle.Alloc(authTask))
+                callback,
+                GCHandle.ToIntPtr(rooted)
             );
+            if (result != Result.SAP_RESULT_SUCCESS)
+                rooted.Free();
+            result.Assert("sap_peer_agent_request_auth_info");
 
             return authTask.Task;
 
@@ -155,17 +161,24 @@ namespace Quavilor.Sap
         public Task SendMessage(byte[] content, bool encrypted = false)
         {
             var tcs = new TaskCompletionSource<bool>();
+            // userData is a GCHandle that keeps the delegate reachable until it has been called.
+            MessageDeliveryStatusCallback callback = MessageDeliveryCallback;
+            var rooted = GCHandle.Alloc(callback);
             // encrypted sends 1 as the native flag, otherwise 0. A false return faults the task at
             // once. A true return leaves it to MessageDeliveryCallback, which completes it with
             // true on SAP_MESSAGE_TRANSFER_SUCCESS and with an ExceptionFactory exception
             // otherwise.
             if (!PeerSendMessage(Handle, content, (uint) content.Length, encrypted ? 1 : 0,
-                MessageDeliveryCallback, IntPtr.Zero))
+                callback, GCHandle.ToIntPtr(rooted)))
+            {
+                rooted.Free();
                 tcs.SetException(new Exception("sap_peer_agent_send_data returned false"));
+            }
             return tcs.Task;
 
             void MessageDeliveryCallback(IntPtr peerAgent, int transactionID, MessageTransferStatus status, IntPtr userData)
             {
+                GCHandle.FromIntPtr(userData).Free();
                 if (status == MessageTransferStatus.SAP_MESSAGE_TRANSFER_SUCCESS)
                     tcs.SetResult(true);
                 else
@@ -238,12 +251,18 @@ namespace Quavilor.Sap
         internal Task Open()
         {
             var tcs = new TaskCompletionSource<bool>();
-            AgentRequestServiceConnection(Agent.Handle, Handle, ConnectionEstablished, IntPtr.Zero)
-                .Assert("sap_agent_request_service_connection");
+            // userData is a GCHandle that keeps the delegate reachable until it has been called.
+            ServiceConnectionEstablishedCallback callback = ConnectionEstablished;
+            var rooted = GCHandle.Alloc(callback);
+            var requested = AgentRequestServiceConnection(Agent.Handle, Handle, callback, GCHandle.ToIntPtr(rooted));
+            if (requested != Result.SAP_RESULT_SUCCESS)
+                rooted.Free();
+            requested.Assert("sap_agent_request_service_connection");
             return tcs.Task;
 
             void ConnectionEstablished(IntPtr peerAgent, IntPtr socket, ServiceConnectionResult result, IntPtr userData)
             {
+                GCHandle.FromIntPtr(userData).Free();
                 Connection.Established(peerAgent, socket, result);
                 if (Connection.Status == ConnectionStatus.Connected)
                     tcs.SetResult(true);

@@ -62,6 +62,9 @@ public class JobTests
         Remote.List(Remote.Band);
         var found = await agent.FindPeers();
         Assert.Equal(new[] { peers["HelloBand"] }, found);
+
+        await Remote.Find(agent);
+        Assert.Equal((TransportTypes) 0, agent.Transport);
     }
 
     [Fact]
@@ -86,6 +89,10 @@ public class JobTests
         var none = await peers["HelloBand"].GetAuthentication();
         Assert.Equal(AuthInfoStatus.PeerAgentNotSupported, none.Status);
         Assert.Null(none.Token);
+
+        // Gone from the list, the band is refused at once.
+        await Remote.Find(await Remote.Provider());
+        Assert.ThrowsAny<Exception>(() => { _ = peers["HelloBand"].GetAuthentication(); });
     }
 
     [Fact]

@@ -97,8 +97,8 @@ namespace Quavilor.Sap
             DataReceivedCallback = OnDataReceived;
             PeerAgentUpdatedCallback = OnPeerUpdated;
 
-            // Role matching here ignores case, while IsProvider below uses an exact match, so
-            // "Provider" gives a provider role but IsProvider false.
+            // Role matching ignores case, so "Provider" gives a provider role, and IsProvider
+            // below follows that role.
             AgentRole role = profileInfo.Role.ToLower() == "provider" ? AgentRole.SAP_AGENT_ROLE_PROVIDER : AgentRole.SAP_AGENT_ROLE_CONSUMER;
             Log.Debug(LOG_TAG, $"AgentInitialize role={role}");
             result = Interop.Sap.AgentInitialize(Handle, ProfileId, role, InitializedCallback, IntPtr.Zero);
@@ -115,7 +115,7 @@ namespace Quavilor.Sap
             channels = profileInfo.ServiceChannels.Select(channelInfo => new Channel(channelInfo)).ToDictionary(ch => ch.ID, ch => ch);
             features = profileInfo.SupportedFeatures;
 
-            IsProvider = profileInfo.Role.Equals("provider");
+            IsProvider = role == AgentRole.SAP_AGENT_ROLE_PROVIDER;
             Name = profileInfo.Name;
             ProfileVersion = profileInfo.Version;
         }
@@ -191,13 +191,16 @@ namespace Quavilor.Sap
             if (AcceptIncomingConnection(connection))
             {
                 var acceptResult = Interop.Sap.PeerAgentAcceptServiceConnection(peerAgent);
+                // Status becomes Connected only when the native accept call succeeds; a failure
+                // is only logged.
                 if (acceptResult != Result.SAP_RESULT_SUCCESS)
                 {
                     Log.Warn(LOG_TAG, $"acceptResult= {acceptResult}");
                 }
-                // Status becomes Connected even when the native accept call reports a failure;
-                // that failure is only logged.
-                connection.Status = ConnectionStatus.Connected;
+                else
+                {
+                    connection.Status = ConnectionStatus.Connected;
+                }
             }
             else
             {

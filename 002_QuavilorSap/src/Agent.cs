@@ -61,8 +61,7 @@ namespace Quavilor.Sap
         /// </summary>
         private TaskCompletionSource<IEnumerable<Peer>> ScanTaskSource;
         /// <summary>
-        /// Non-null only while a scan result is being debounced; each further available-peer update
-        /// restarts it.
+        /// Non-null only while a scan result is being debounced.
         /// </summary>
         private Timer ScanResultDelayTimer;
 
@@ -277,30 +276,39 @@ namespace Quavilor.Sap
                 if (foundResult == PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_SUCCESS)
                 {
                     Peers.GetPeerForHandle(peerAgent).SetStatus(status, foundResult);
-                    // Debounce: the first available peer starts a 70 ms timer, and each later one
-                    // restarts it, so with peers arriving 30 ms apart the scan completes 70 ms
-                    // after the last one.
-                    if (ScanResultDelayTimer == null)
+                    // Debounce: the first available peer of a scan starts a 70 ms timer, and the
+                    // scan completes with the peers found when it fires; the later updates are
+                    // handled as after the scan. The timer's thread uses the field too, so both
+                    // sides change it under this lock.
+                    lock (Peers)
                     {
-                        var scanTaskSource = ScanTaskSource;
-                        // if peer_updated callback keeps coming within "delay time(70ms)",
-                        // then it should be postponed until all peers are arrived
-                        // therefore, start timer to ensure peer agent had found 
-                        ScanResultDelayTimer = new Timer(70f);
-                        ScanResultDelayTimer.Elapsed += (timer, e) =>
+                        if (ScanResultDelayTimer == null)
                         {
-                            ScanResultDelayTimer.Dispose();
-                            ScanResultDelayTimer = null;
-                            // TrySetResult leaves a scan already completed by a terminal update as
-                            // it is.
-                            scanTaskSource.TrySetResult(Peers.GetAvailablePeers());
-                        };
-                        ScanResultDelayTimer.Start();
-                    }
-                    else
-                    {
-                        ScanResultDelayTimer.Stop();
-                        ScanResultDelayTimer.Start();
+                            var scanTaskSource = ScanTaskSource;
+                            // if peer_updated callback keeps coming within "delay time(70ms)",
+                            // then it should be postponed until all peers are arrived
+                            // therefore, start timer to ensure peer agent had found 
+                            ScanResultDelayTimer = new Timer(70f);
+                            ScanResultDelayTimer.Elapsed += (timer, e) =>
+                            {
+                                lock (Peers)
+                                {
+                                    // A later scan may have started a timer of its own.
+                                    ((Timer)timer).Dispose();
+                                    if (ScanResultDelayTimer == timer)
+                                        ScanResultDelayTimer = null;
+                                }
+                                // TrySetResult leaves a scan already completed by a terminal
+                                // update as it is.
+                                scanTaskSource.TrySetResult(Peers.GetAvailablePeers());
+                            };
+                            ScanResultDelayTimer.Start();
+                        }
+                        else
+                        {
+                            ScanResultDelayTimer.Stop();
+                            ScanResultDelayTimer.Start();
+                        }
                     }
                 }
                 else
@@ -331,8 +339,8 @@ namespace Quavilor.Sap
             // GetPeerForHandle returns null only for a zero handle.
             if (peer != null)
             {
+                // Raises PeerStatusChanged when the status changes.
                 SetPeerStatus(peer, status, foundResult);
-                PeerStatusChanged?.Invoke(this, new PeerStatusEventArgs(peer));
             }
         }
 
@@ -362,12 +370,16 @@ namespace Quavilor.Sap
             }
 
             var scanTaskSource = ScanTaskSource = new TaskCompletionSource<IEnumerable<Peer>>();
+            // A timer still running for an earlier scan completes that scan only; this scan
+            // starts its own.
+            ScanResultDelayTimer = null;
             Log.Debug(LOG_TAG, $"calling AgentFindPeerAgent()");
             var result = Interop.Sap.AgentFindPeerAgent(Handle, PeerAgentUpdatedCallback, IntPtr.Zero);
-            // On failure ScanTaskSource stays set, so later FindPeers calls return that task,
-            // which is never completed.
+            // On failure no update follows, so ScanTaskSource is cleared and a later FindPeers
+            // searches again.
             if (result != Result.SAP_RESULT_SUCCESS)
             {
+                ScanTaskSource = null;
                 throw ExceptionFactory.CreateException(LOG_TAG, result);
             }
 
@@ -466,8 +478,8 @@ namespace Quavilor.Sap
                     throw new SapException($"{nameof(Interop.Sap.PeerAgentGetDeviceAddress)}() failed {result}");
                 }
 
-                // Only this lookup and insert are locked; GetAvailablePeers and Invalidate
-                // enumerate Storage without taking the lock.
+                // GetAvailablePeers and Invalidate take the same lock while they enumerate
+                // Storage.
                 lock (Storage)
                 {
                     var key = Tuple.Create(id, device);
@@ -493,11 +505,14 @@ namespace Quavilor.Sap
             internal List<Peer> GetAvailablePeers()
             {
                 List<Peer> availables = new List<Peer>();
-                foreach (var peer in this.Storage.Values)
+                lock (Storage)
                 {
-                    if (peer.Available)
+                    foreach (var peer in this.Storage.Values)
                     {
-                        availables.Add(peer);
+                        if (peer.Available)
+                        {
+                            availables.Add(peer);
+                        }
                     }
                 }
                 return availables;
@@ -509,12 +524,15 @@ namespace Quavilor.Sap
             /// </summary>
             internal void Invalidate(TransportTypes transport)
             {
-                foreach (var peer in this.Storage.Values)
+                lock (Storage)
                 {
-                    if ((peer.Transport & transport) != 0)
+                    foreach (var peer in this.Storage.Values)
                     {
-                        peer.Deattached();
-                        this.Agent.SetPeerStatus(peer, PeerAgentStatus.SAP_PEER_AGENT_STATUS_UNAVAILABLE, PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_DEVICE_NOT_CONNECTED);
+                        if ((peer.Transport & transport) != 0)
+                        {
+                            peer.Deattached();
+                            this.Agent.SetPeerStatus(peer, PeerAgentStatus.SAP_PEER_AGENT_STATUS_UNAVAILABLE, PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_DEVICE_NOT_CONNECTED);
+                        }
                     }
                 }
             }

@@ -47,6 +47,9 @@ public class JobTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => Agent.GetAgent("/sample/consumer"));
         Assert.False(Agent.s_Agents.ContainsKey("/sample/consumer"));
         Interop.Sap.AgentDeinitialize(consumer.Handle, null, IntPtr.Zero);
+        // A search the native side refuses fails each time it is asked for.
+        Assert.ThrowsAny<Exception>(() => { _ = consumer.FindPeers(); });
+        Assert.ThrowsAny<Exception>(() => { _ = consumer.FindPeers(); });
         Assert.NotSame(consumer, await Agent.GetAgent("/sample/consumer"));
     }
 
@@ -66,6 +69,14 @@ public class JobTests
         Assert.Equal(new[] { "HelloBand" }, found.Keys);
         Assert.Contains((peers["HelloWatch"], false), changed);
         Assert.NotEqual(PeerStatus.Found, peers["HelloWatch"].Status);
+
+        // The watch comes back: one change, one event; a second search at once completes too.
+        changed.Clear();
+        agent.PeerStatusChanged += handler;
+        await Remote.Find(agent, Remote.Band, Remote.Watch);
+        agent.PeerStatusChanged -= handler;
+        Assert.Equal(new[] { (peers["HelloWatch"], true) }, changed);
+        await Task.WhenAll(agent.FindPeers(), agent.FindPeers()).WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]

@@ -146,6 +146,8 @@ namespace Quavilor.Sap
                 Result result = AgentRequestServiceConnection(Peer.Agent.Handle, Peer.Handle, ConnectionEstablishedCallback, IntPtr.Zero);
                 if (result != Result.SAP_RESULT_SUCCESS)
                 {
+                    // No callback follows a refused request, so a later Open asks again.
+                    ConnectionTaskSource = null;
                     throw ExceptionFactory.CreateException(LOG_TAG, result);
                 }
             }

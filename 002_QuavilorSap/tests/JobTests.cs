@@ -139,6 +139,11 @@ public class JobTests
         Assert.Equal(ConnectionStatus.Connected, statuses.First());
         Assert.Equal(ConnectionStatus.ConnectionClosed, statuses.Last());
         Assert.Throws<ObjectDisposedException>(() => connection.Send(agent.Channels[104], new byte[] { 1 }));
+
+        // Its device gone, the band is refused each time it is asked.
+        await Remote.Find(agent);
+        Assert.Throws<SapException>(() => { _ = connection.Open(); });
+        Assert.Throws<SapException>(() => { _ = connection.Open(); });
     }
 
     [Fact]

@@ -243,7 +243,13 @@ namespace Quavilor.Sap
                 // The source exists before the native request is sent, so a reply that comes
                 // during the call finds it.
                 AuthInfoTaskSource = taskSource = new TaskCompletionSource<AuthInfo>();
-                Interop.Sap.PeerAgentRequestAuthInfo(Handle, AuthInfoReceivedCallback, IntPtr.Zero);
+                var result = Interop.Sap.PeerAgentRequestAuthInfo(Handle, AuthInfoReceivedCallback, IntPtr.Zero);
+                // No reply follows a refused request, so a later call asks again.
+                if (result != Result.SAP_RESULT_SUCCESS)
+                {
+                    AuthInfoTaskSource = null;
+                    throw ExceptionFactory.CreateException(LOG_TAG, result);
+                }
             }
             return taskSource.Task;
         }
@@ -260,10 +266,12 @@ namespace Quavilor.Sap
             TaskCompletionSource<bool> SendMessageTaskSource = new TaskCompletionSource<bool>();
 
             // The lambda captures content and the task source. Passing null content throws before
-            // any native call because of content.Length.
-            Interop.Sap.PeerSendMessage(Handle, content, (uint)content.Length, encrypted ? 1 : 0,
+            // any native call because of content.Length. userData is a GCHandle that keeps the
+            // lambda reachable until the native side has called it.
+            Interop.Sap.MessageDeliveryStatusCallback callback =
                 (peerAgent, transactionID, status, userData) =>
                 {
+                    GCHandle.FromIntPtr(userData).Free();
                     Tizen.Log.Debug(LOG_TAG, string.Format("len={0} status={1}", content.Length, status));
                     if (status != Interop.Sap.MessageTransferStatus.Success)
                     {
@@ -273,7 +281,14 @@ namespace Quavilor.Sap
                         return;
                     }
                     SendMessageTaskSource?.TrySetResult(true);
-                }, IntPtr.Zero);
+                };
+            var rooted = GCHandle.Alloc(callback);
+            // A refused send calls nothing back, so its task faults at once.
+            if (!Interop.Sap.PeerSendMessage(Handle, content, (uint)content.Length, encrypted ? 1 : 0, callback, GCHandle.ToIntPtr(rooted)))
+            {
+                rooted.Free();
+                SendMessageTaskSource.SetException(ExceptionFactory.CreateException(LOG_TAG, Result.SAP_RESULT_FAILURE));
+            }
 
             return SendMessageTaskSource.Task;
         }

@@ -102,6 +102,11 @@ public class JobTests
         var none = await peers["HelloBand"].GetAuthentication();
         Assert.Equal(AuthInfoStatus.PeerAgentNotSupported, none.Status);
         Assert.Null(none.Token);
+
+        // Its device gone, the band is refused each time it is asked.
+        await Remote.Find(await Remote.Provider());
+        Assert.Throws<SapException>(() => { _ = peers["HelloBand"].GetAuthentication(); });
+        Assert.Throws<SapException>(() => { _ = peers["HelloBand"].GetAuthentication(); });
     }
 
     [Fact]
@@ -114,6 +119,10 @@ public class JobTests
         var (from, data) = await received.Within();
         Assert.Same(watch, from);
         Assert.Equal("hello", Encoding.UTF8.GetString(data));
+
+        // Its device gone, the watch takes no message.
+        await Remote.Find(agent);
+        await Assert.ThrowsAsync<SapException>(() => watch.SendMessage(data).WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]

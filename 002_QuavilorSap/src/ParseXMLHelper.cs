@@ -66,11 +66,12 @@ namespace Quavilor.Sap
                                     }
                                     else
                                     {
-                                        // Skip moves past the whole non-matching profile element,
-                                        // children included, so only the matching profile's
-                                        // transport, serviceChannel and feature elements reach the
-                                        // cases below.
-                                        reader.Skip();
+                                        // Reading the subtree leaves the reader on the end of the
+                                        // non-matching profile element, children included, so only
+                                        // the matching profile's transport, serviceChannel and
+                                        // feature elements reach the cases below, and the next
+                                        // Read does not pass over a profile that follows at once.
+                                        reader.ReadSubtree().Close();
                                         continue;
                                     }
                                 }
@@ -210,12 +211,13 @@ namespace Quavilor.Sap
         private static void CheckIfFileValid(string filePath)
         {
             var assembly = typeof(ParseXMLHelper).GetTypeInfo().Assembly;
-            Stream stream = assembly.GetManifestResourceStream("Quavilor.Sap.Quavilor.Sap.accessoryservices.xsd");
+            using Stream stream = assembly.GetManifestResourceStream("Quavilor.Sap.Quavilor.Sap.accessoryservices.xsd");
+            using var schema = XmlReader.Create(stream);
 
             var settings = new XmlReaderSettings();
             // A null target namespace makes the schema set use the namespace that the XSD
             // declares.
-            settings.Schemas.Add(null, XmlReader.Create(stream));
+            settings.Schemas.Add(null, schema);
             settings.ValidationType = ValidationType.Schema;
             // With this flag, warnings reach the handler as well as errors.
             settings.ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings;

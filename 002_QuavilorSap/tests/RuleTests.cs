@@ -12,8 +12,7 @@ public class RuleTests
         var path = Path.Combine(Remote.Dir, "profiles.xml");
         File.WriteAllText(path, """
             <resources>
-              <serviceProfile id="/other" role="consumer"><transport type="TRANSPORT_BT" /></serviceProfile>
-              <serviceProfile id="/p" name="P" role="provider" version="3.1">
+              <serviceProfile id="/other" role="consumer"><transport type="TRANSPORT_BT" /></serviceProfile><serviceProfile id="/p" name="P" role="provider" version="3.1">
                 <transport type="TRANSPORT_WIFI" />
                 <transport type="TRANSPORT_USB" />
                 <transport type="TRANSPORT_NFC" />

@@ -63,6 +63,7 @@ public class JobTests
         var found = await agent.FindPeers();
         Assert.Equal(new[] { peers["HelloBand"] }, found);
 
+        // With no peer found, the agent has no transport.
         await Remote.Find(agent);
         Assert.Equal((TransportTypes) 0, agent.Transport);
     }

@@ -139,7 +139,7 @@ namespace Quavilor.Sap
         {
             /// <summary>
             /// Linear search for the first non-null cached peer whose native handle equals the
-            /// given one, returning null when none matches. Because Deattached sets handles to
+            /// given one, returning null when none matches. Because Detach sets handles to
             /// zero, a zero argument matches the first detached peer.
             /// </summary>
             public Peer GetPeerForHandle(IntPtr handle)
@@ -184,7 +184,7 @@ namespace Quavilor.Sap
                     if (transport != TransportTypes.TRANSPORT_TYPE_ALL && peer.Transport != transport)
                         continue;
 
-                    peer.Deattached();
+                    peer.Detach();
                 }
             }
         }

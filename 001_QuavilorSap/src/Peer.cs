@@ -1,7 +1,7 @@
 /*
  * Represents one remote peer agent found by an Agent, identified by a stored ID and a native
  * handle. Most properties read their value from the native library on every access through that
- * handle, so their results change once Deattached sets the handle to zero. GetAuthentication and
+ * handle, so their results change once Detach sets the handle to zero. GetAuthentication and
  * SendMessage start native requests and return tasks that the matching native callback completes.
  * Available re-reads the handle to decide whether the peer still matches its stored ID, and the
  * Agent's peer cache uses it to filter peers.
@@ -25,7 +25,7 @@ namespace Quavilor.Sap
         internal readonly uint id;
 
         /// <summary>
-        /// Native peer-agent handle. Deattached sets it to zero, and SetHandleAndCallbacks replaces
+        /// Native peer-agent handle. Detach sets it to zero, and SetHandleAndCallbacks replaces
         /// it only with a non-zero value.
         /// </summary>
         internal nint Handle;
@@ -274,7 +274,7 @@ namespace Quavilor.Sap
         /// <summary>
         /// Zeroes the handle. Agent.PeerCache.Invalidate calls this before a new peer search.
         /// </summary>
-        internal void Deattached()
+        internal void Detach()
         {
             Handle = IntPtr.Zero;
         }

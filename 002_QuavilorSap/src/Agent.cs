@@ -530,7 +530,7 @@ namespace Quavilor.Sap
                     {
                         if ((peer.Transport & transport) != 0)
                         {
-                            peer.Deattached();
+                            peer.Detach();
                             this.Agent.SetPeerStatus(peer, PeerAgentStatus.SAP_PEER_AGENT_STATUS_UNAVAILABLE, PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_DEVICE_NOT_CONNECTED);
                         }
                     }

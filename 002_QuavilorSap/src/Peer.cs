@@ -51,7 +51,7 @@ namespace Quavilor.Sap
         /// </summary>
         internal readonly uint id;
         /// <summary>
-        /// Set to IntPtr.Zero by Deattached after the native agent is destroyed; later property
+        /// Set to IntPtr.Zero by Detach after the native agent is destroyed; later property
         /// reads then pass a zero handle to the native calls.
         /// </summary>
         internal IntPtr Handle;
@@ -376,7 +376,7 @@ namespace Quavilor.Sap
         /// The connection is disposed before the native agent is destroyed, then the handle is
         /// cleared so later calls see zero instead of a freed pointer.
         /// </summary>
-        internal void Deattached()
+        internal void Detach()
         {
             Connection.Dispose();
             Interop.Sap.PeerAgentDestroy(Handle);

@@ -81,13 +81,13 @@ namespace Quavilor.Sap
         /// Print log
         /// </summary>
         /// <param name="result"></param>
-        /// <param name="log_TAG"></param>
+        /// <param name="logTag"></param>
         /// <param name="functionName"></param>
-        internal static void LogResult(Result result, string log_TAG, string functionName)
+        internal static void LogResult(Result result, string logTag, string functionName)
         {
             // Only non-success results are logged, and nothing is thrown.
             if (result != Result.SAP_RESULT_SUCCESS)
-                Log.Error(log_TAG, $"{functionName} function return error = {result}.");
+                Log.Error(logTag, $"{functionName} function return error = {result}.");
         }
 
 

@@ -145,7 +145,7 @@ namespace Quavilor.Sap
 
             return authTask.Task;
 
-            void ReceiveAuthInfoCallback(IntPtr peeragent, AuthenticationStatus status, IntPtr token, IntPtr userData)
+            void ReceiveAuthInfoCallback(IntPtr peerAgent, AuthenticationStatus status, IntPtr token, IntPtr userData)
             {
                 var handle = GCHandle.FromIntPtr(userData);
                 var task = (TaskCompletionSource<AuthInfo>) handle.Target;
@@ -192,9 +192,9 @@ namespace Quavilor.Sap
         /// Static helper that reads the peer-agent ID straight from a native handle, without a Peer
         /// instance.
         /// </summary>
-        internal static uint GetPeerIdFromHandle(IntPtr Handle)
+        internal static uint GetPeerIdFromHandle(IntPtr handle)
         {
-            PeerAgentGetPeerAgentID(Handle, out var id);
+            PeerAgentGetPeerAgentID(handle, out var id);
             return id;
         }
 
@@ -204,7 +204,7 @@ namespace Quavilor.Sap
         /// because file transfer is reported without a native query and enum values outside these
         /// five cases are skipped.
         /// </summary>
-        internal static IEnumerable<FeatureTypes> GetPeerFeaturesFromHandle(IntPtr Handle)
+        internal static IEnumerable<FeatureTypes> GetPeerFeaturesFromHandle(IntPtr handle)
         {
             foreach (FeatureTypes feature in Enum.GetValues(typeof(FeatureTypes)))
                 switch (feature)
@@ -213,7 +213,7 @@ namespace Quavilor.Sap
                     case FeatureTypes.FEATURE_AUTH_DEVICE_REGISTRATION_ID:
                     case FeatureTypes.FEATURE_AUTH_USER_CERTIFICATE:
                     case FeatureTypes.FEATURE_DATA:
-                        if (Interop.Sap.PeerIsFeatureEnabled(Handle, (Feature) feature))
+                        if (Interop.Sap.PeerIsFeatureEnabled(handle, (Feature) feature))
                             yield return feature;
                         break;
 

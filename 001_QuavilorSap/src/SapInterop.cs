@@ -298,7 +298,7 @@ internal static partial class Interop
         [DllImport("libsap-client-stub-api.so.1", EntryPoint = "sap_socket_send_secure_data")]
         internal static extern SocketResult SocketSendSecureData(
             nint socket,
-            ushort chaanelID,
+            ushort channelID,
             uint payloadLength,
             byte[] buffer
         );
@@ -395,10 +395,10 @@ internal static partial class Interop
 
         /// <summary>
         /// Returns a bool rather than a Result, with the same marshaling as PeerIsFeatureEnabled.
-        /// EncryptData is 1 or 0, and the delivery status arrives later through callback.
+        /// encryptData is 1 or 0, and the delivery status arrives later through callback.
         /// </summary>
         [DllImport("libsap-client-stub-api.so.1", EntryPoint = "sap_peer_agent_send_data", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern bool PeerSendMessage(nint peerAgent, byte[] buffer, uint payloadLength, int EncryptData,
+        internal static extern bool PeerSendMessage(nint peerAgent, byte[] buffer, uint payloadLength, int encryptData,
             MessageDeliveryStatusCallback callback, nint userData);
     }
 }

@@ -296,34 +296,34 @@ namespace Quavilor.Sap
         /// <summary>
         /// Returns 0 instead of throwing when the handle is zero.
         /// </summary>
-        internal static uint GetPeerIdFromHandle(IntPtr Handle)
+        internal static uint GetPeerIdFromHandle(IntPtr handle)
         {
-            if (Handle != IntPtr.Zero)
+            if (handle != IntPtr.Zero)
             {
                 uint peerAgentId;
-                Interop.Sap.PeerAgentGetPeerAgentID(Handle, out peerAgentId);
+                Interop.Sap.PeerAgentGetPeerAgentID(handle, out peerAgentId);
                 return peerAgentId;
             }
             Tizen.Log.Error(LOG_TAG, "Handle parameter is 0 / NULL");
             return 0;
         }
 
-        internal static IEnumerable<FeatureTypes> GetPeerFeaturesFromHandle(IntPtr Handle)
+        internal static IEnumerable<FeatureTypes> GetPeerFeaturesFromHandle(IntPtr handle)
         {
             var featureList = new List<FeatureTypes>();
-            if (Handle != IntPtr.Zero)
+            if (handle != IntPtr.Zero)
             {
                 // Probes every native feature value. Any value besides socket and message that
                 // reports enabled makes ConvertFeatureEnum throw.
                 foreach (Interop.Sap.Feature feature in Enum.GetValues(typeof(Interop.Sap.Feature)))
                 {
-                    if (Interop.Sap.PeerIsFeatureEnabled(Handle, feature))
+                    if (Interop.Sap.PeerIsFeatureEnabled(handle, feature))
                     {
                         featureList.Add(ConvertFeatureEnum(feature));
                     }
                 }
                 uint peerAgentId;
-                Interop.Sap.PeerAgentGetPeerAgentID(Handle, out peerAgentId);
+                Interop.Sap.PeerAgentGetPeerAgentID(handle, out peerAgentId);
             }
             else
             {

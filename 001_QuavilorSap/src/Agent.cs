@@ -216,7 +216,7 @@ namespace Quavilor.Sap
                 AgentCreate(out var handle).Assert("sap_agent_create");
                 // The new agent is cached before initialization so that later calls for this
                 // profile find it. A failed initialization removes it again.
-                s_Agents[profile] = of(handle);
+                s_Agents[profile] = CreateAgent(handle);
             }
 
             var agent = s_Agents[profile];
@@ -286,7 +286,7 @@ namespace Quavilor.Sap
                 source.SetResult(agent);
             }
 
-            Agent of(IntPtr agentHandle) => new Agent(agentHandle, ParseXMLHelper.GetProfileInfo(profile), onConnect);
+            Agent CreateAgent(IntPtr agentHandle) => new Agent(agentHandle, ParseXMLHelper.GetProfileInfo(profile), onConnect);
 
             void HandleIncomingFile(IntPtr peerAgent, IntPtr fileTransaction, string filePath, IntPtr userData) =>
                 onFileTransfer(new IncomingFileTransfer(agent.Peers.GetPeerForHandle(peerAgent), fileTransaction, filePath));
@@ -302,9 +302,7 @@ namespace Quavilor.Sap
                 var p = agent.Peers.GetPeerForHandle(peerAgent);
                 if (p == null)
                     return;
-                var i = new IncomingConnection(p);
-                var state = onConnect(i);
-                if (state)
+                if (onConnect(new IncomingConnection(p)))
                 {
                     PeerAgentAcceptServiceConnection(peerAgent).Assert("AcceptServiceConnection");
                     p.Connection.Established(peerAgent, socket, result);

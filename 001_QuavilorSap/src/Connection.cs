@@ -50,17 +50,17 @@ namespace Quavilor.Sap
             // The array length is passed as the payload size, so the whole array is sent. A
             // non-success result becomes an Exception whose message is the SocketResult name, for
             // example SAP_SOCKET_BUFFER_FULL.
-            var se = Interop.Sap.SocketSendData(Handle, channel.ID, (uint)data.Length, data);
-            if (se != SocketResult.SAP_SOCKET_NO_ERROR)
-                throw new Exception(se.ToString());
+            var result = Interop.Sap.SocketSendData(Handle, channel.ID, (uint)data.Length, data);
+            if (result != SocketResult.SAP_SOCKET_NO_ERROR)
+                throw new Exception(result.ToString());
         }
 
         public void SecureSend(Channel channel, byte[] data)
         {
             // Same contract as Send, but through the native secure-data call.
-            var se = Interop.Sap.SocketSendSecureData(Handle, channel.ID, (uint)data.Length, data);
-            if (se != SocketResult.SAP_SOCKET_NO_ERROR)
-                throw new Exception(se.ToString());
+            var result = Interop.Sap.SocketSendSecureData(Handle, channel.ID, (uint)data.Length, data);
+            if (result != SocketResult.SAP_SOCKET_NO_ERROR)
+                throw new Exception(result.ToString());
         }
 
         internal void SetHandleAndCallbacks(nint peerAgent, nint socket)

@@ -152,8 +152,8 @@ namespace Quavilor.Sap
                 // The token pointer is copied into an AuthenticationToken, and its signature
                 // pointer is read as an ANSI string. The native status is cast to AuthInfoStatus
                 // by numeric value.
-                var token1 = (AuthenticationToken) Marshal.PtrToStructure(token, typeof(AuthenticationToken));
-                task.SetResult(new AuthInfo(Marshal.PtrToStringAnsi(token1.signature), (AuthInfoStatus) status));
+                var authToken = Marshal.PtrToStructure<AuthenticationToken>(token);
+                task.SetResult(new AuthInfo(Marshal.PtrToStringAnsi(authToken.signature), (AuthInfoStatus) status));
                 handle.Free();
             }
         }

@@ -404,7 +404,7 @@ namespace Quavilor.Sap
         /// Starts the Service Agent
         /// </summary>
         /// <param name="profile">The profile to start</param>
-        /// <param name="connectionCallback">Optionally sets the callback to invoke when a peer initiates a connection.
+        /// <param name="onConnect">Optionally sets the callback to invoke when a peer initiates a connection.
         /// If this is set to <c>null</c>, service connections will be rejected.</param>
         public static Task<Agent> GetAgent(string profile, IncomingConnectionCallback onConnect = null, IncomingFileTransferCallback onFileTransfer = null, IncomingMessageCallback onMessage = null)
         {

@@ -12,7 +12,6 @@ using System;
 using System.Threading.Tasks;
 using Tizen;
 using static Interop.Sap;
-using static Quavilor.Sap.Connection;
 
 namespace Quavilor.Sap
 {
@@ -67,7 +66,7 @@ namespace Quavilor.Sap
 
         private readonly ServiceConnectionTerminatedCallback ConnectionTerminatedCallback;
 
-        private readonly SocketReadyToSendCallback _ReadyToSendCallback;
+        private readonly SocketReadyToSendCallback ReadyToSendNativeCallback;
 
         /// <summary>
         /// Created on the first Open and then reused, for the same reason as the callback fields
@@ -90,7 +89,7 @@ namespace Quavilor.Sap
 
             DataReceivedCallback = OnDataReceived;
             ConnectionTerminatedCallback = ConnectionTerminated;
-            _ReadyToSendCallback = _ReadyToSend;
+            ReadyToSendNativeCallback = OnReadyToSend;
         }
 
         /// <summary>
@@ -294,10 +293,10 @@ namespace Quavilor.Sap
             Handle = socket;
             SocketSetDataReceivedCB(Handle, DataReceivedCallback, IntPtr.Zero);
             PeerAgentSetServiceConnectionTerminatedCB(peerAgent, ConnectionTerminatedCallback, IntPtr.Zero);
-            SocketSetReadyToSendCB(socket, _ReadyToSendCallback, IntPtr.Zero);
+            SocketSetReadyToSendCB(socket, ReadyToSendNativeCallback, IntPtr.Zero);
         }
 
-        private void _ReadyToSend(IntPtr socket, ushort channelId, uint availableSpace, IntPtr userData)
+        private void OnReadyToSend(IntPtr socket, ushort channelId, uint availableSpace, IntPtr userData)
         {
             Log.Debug(LOG_TAG, string.Format("socket={0} channel={1} space={2} userData={3}", socket, channelId, availableSpace, userData));
             // Without a ReadyToSend delegate the notice is logged and dropped.

@@ -13,7 +13,7 @@ using static Interop.Sap;
 namespace Quavilor.Sap
 {
     /// <summary>
-    /// This type represents an incoming file transfer and can be obtained from the <see cref="Peer.IncomingFileTransferRequest"/> method.
+    /// This type represents an incoming file transfer and is handed to the onFileTransfer callback of <see cref="Agent.GetAgent"/>.
     /// </summary>
     public sealed class IncomingFileTransfer : BaseFileTransfer
     {

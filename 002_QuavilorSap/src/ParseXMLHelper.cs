@@ -87,10 +87,10 @@ namespace Quavilor.Sap
                                 {
                                     retObj.Role = serviceRole;
                                 }
-                                string loa = reader["version"];
-                                if (loa != null)
+                                string version = reader["version"];
+                                if (version != null)
                                 {
-                                    retObj.Version = loa;
+                                    retObj.Version = version;
                                 }
                                 break;
                             case "transport":
@@ -264,9 +264,9 @@ namespace Quavilor.Sap
             }
         }
 
-        private static FeatureTypes ConvertFeatureTypes(string trType)
+        private static FeatureTypes ConvertFeatureTypes(string featureType)
         {
-            switch (trType)
+            switch (featureType)
             {
                 case "message":
                     return FeatureTypes.Message;

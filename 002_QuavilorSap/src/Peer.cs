@@ -62,7 +62,7 @@ namespace Quavilor.Sap
         /// </summary>
         private Interop.Sap.PeerAgentAuthInfoReceivedCallback AuthInfoReceivedCallback;
         private AuthInfo AuthInfo;
-        private System.Threading.Tasks.TaskCompletionSource<AuthInfo> AuthInfoTaskSource;
+        private TaskCompletionSource<AuthInfo> AuthInfoTaskSource;
 
         private IEnumerable<FeatureTypes> features;
 
@@ -263,7 +263,7 @@ namespace Quavilor.Sap
         public Task SendMessage(byte[] content, bool encrypted = false)
         {
             // A new source per call, so concurrent sends each complete their own task.
-            TaskCompletionSource<bool> SendMessageTaskSource = new TaskCompletionSource<bool>();
+            TaskCompletionSource<bool> taskSource = new TaskCompletionSource<bool>();
 
             // The lambda captures content and the task source. Passing null content throws before
             // any native call because of content.Length. userData is a GCHandle that keeps the
@@ -277,20 +277,20 @@ namespace Quavilor.Sap
                     {
                         // Failing transfers fault the task with an exception built from the native
                         // status. SetException throws if the task is already completed.
-                        SendMessageTaskSource?.SetException(ExceptionFactory.CreateException(LOG_TAG, status));
+                        taskSource?.SetException(ExceptionFactory.CreateException(LOG_TAG, status));
                         return;
                     }
-                    SendMessageTaskSource?.TrySetResult(true);
+                    taskSource?.TrySetResult(true);
                 };
             var rooted = GCHandle.Alloc(callback);
             // A refused send calls nothing back, so its task faults at once.
             if (!Interop.Sap.PeerSendMessage(Handle, content, (uint)content.Length, encrypted ? 1 : 0, callback, GCHandle.ToIntPtr(rooted)))
             {
                 rooted.Free();
-                SendMessageTaskSource.SetException(ExceptionFactory.CreateException(LOG_TAG, Result.SAP_RESULT_FAILURE));
+                taskSource.SetException(ExceptionFactory.CreateException(LOG_TAG, Result.SAP_RESULT_FAILURE));
             }
 
-            return SendMessageTaskSource.Task;
+            return taskSource.Task;
         }
 
         /// <summary>

@@ -60,10 +60,6 @@ namespace Quavilor.Sap
         /// When not <c>null</c>, then it's a <see cref="TaskCompletionSource"/> for a <see cref="FindPeers"/> task in progress
         /// </summary>
         private TaskCompletionSource<IEnumerable<Peer>> ScanTaskSource;
-        /// <summary>
-        /// Non-null only while a scan result is being debounced.
-        /// </summary>
-        private Timer ScanResultDelayTimer;
 
         /// <summary>
         /// Contains agents per profile ID.
@@ -276,40 +272,19 @@ namespace Quavilor.Sap
                 if (foundResult == PeerAgentFoundResult.SAP_PEER_AGENT_FOUND_RESULT_SUCCESS)
                 {
                     Peers.GetPeerForHandle(peerAgent).SetStatus(status, foundResult);
-                    // Debounce: the first available peer of a scan starts a 70 ms timer, and the
-                    // scan completes with the peers found when it fires; the later updates are
-                    // handled as after the scan. The timer's thread uses the field too, so both
-                    // sides change it under this lock.
-                    lock (Peers)
+                    // Debounce: the first available peer of a scan starts a 70 ms timer of that
+                    // scan's own, and the scan completes with the peers found when it fires; the
+                    // later updates are handled as after the scan.
+                    var scanTaskSource = ScanTaskSource;
+                    var scanResultDelayTimer = new Timer(70f);
+                    scanResultDelayTimer.Elapsed += (timer, e) =>
                     {
-                        if (ScanResultDelayTimer == null)
-                        {
-                            var scanTaskSource = ScanTaskSource;
-                            // if peer_updated callback keeps coming within "delay time(70ms)",
-                            // then it should be postponed until all peers are arrived
-                            // therefore, start timer to ensure peer agent had found 
-                            ScanResultDelayTimer = new Timer(70f);
-                            ScanResultDelayTimer.Elapsed += (timer, e) =>
-                            {
-                                lock (Peers)
-                                {
-                                    // A later scan may have started a timer of its own.
-                                    ((Timer)timer).Dispose();
-                                    if (ScanResultDelayTimer == timer)
-                                        ScanResultDelayTimer = null;
-                                }
-                                // TrySetResult leaves a scan already completed by a terminal
-                                // update as it is.
-                                scanTaskSource.TrySetResult(Peers.GetAvailablePeers());
-                            };
-                            ScanResultDelayTimer.Start();
-                        }
-                        else
-                        {
-                            ScanResultDelayTimer.Stop();
-                            ScanResultDelayTimer.Start();
-                        }
-                    }
+                        scanResultDelayTimer.Dispose();
+                        // TrySetResult leaves a scan already completed by a terminal update as
+                        // it is.
+                        scanTaskSource.TrySetResult(Peers.GetAvailablePeers());
+                    };
+                    scanResultDelayTimer.Start();
                 }
                 else
                 {
@@ -370,9 +345,6 @@ namespace Quavilor.Sap
             }
 
             var scanTaskSource = ScanTaskSource = new TaskCompletionSource<IEnumerable<Peer>>();
-            // A timer still running for an earlier scan completes that scan only; this scan
-            // starts its own.
-            ScanResultDelayTimer = null;
             Log.Debug(LOG_TAG, $"calling AgentFindPeerAgent()");
             var result = Interop.Sap.AgentFindPeerAgent(Handle, PeerAgentUpdatedCallback, IntPtr.Zero);
             // On failure no update follows, so ScanTaskSource is cleared and a later FindPeers
